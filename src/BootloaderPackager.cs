@@ -48,7 +48,8 @@ namespace CALDEZO.Packager
 			if (String.IsNullOrEmpty(Version))
 				throw new InvalidOperationException("Version not set");
 
-			Package pkg = new Package(packageFile);
+			using Stream output = packageFile.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+			Package pkg = new Package(output);
 			pkg.LoadPrivateKey(PrivateKey);
 
 			using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("CALDEZO.Packager.bootloader-autorun"))

@@ -107,7 +107,8 @@ namespace CALDEZO.Packager
 			if (String.IsNullOrEmpty(Version))
 				throw new InvalidOperationException("Version not set");
 
-			Package pkg = new Package(packageFile);
+			using Stream output = packageFile.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+			Package pkg = new Package(output);
 			pkg.LoadPrivateKey(PrivateKey);
 
 			if (PrivateKey != null) {

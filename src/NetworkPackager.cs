@@ -49,7 +49,8 @@ namespace CALDEZO.Packager {
 			if (config.IPAddress != null) {
 				builder.Append("static={\n");
 				builder.AppendFormat("  ip=\"{0}\",\n", config.IPAddress.ToString());
-				builder.AppendFormat("  netmask=\"{0}\",\n", config.Netmask.ToString());
+				if (config.Netmask != null)
+					builder.AppendFormat("  netmask=\"{0}\",\n", config.Netmask.ToString());
 
 				if (config.Broadcast != null)
 					builder.AppendFormat("  broadcast=\"{0}\",\n", config.Broadcast.ToString());
