@@ -82,8 +82,8 @@ namespace CALDEZO.Packager
 		public void AddDir(string dirname)
 		{
 			TarEntry entry = TarEntry.CreateTarEntry(dirname + "/");
-			entry.TarHeader.Mode = 511 - 18; // 0755
-			entry.TarHeader.TypeFlag = 53; // Directory
+			entry.TarHeader.Mode = 493; // 0755
+			entry.TarHeader.TypeFlag = TarHeader.LF_DIR;
 			archive.WriteEntry(entry, false);
 		}
 
@@ -145,7 +145,7 @@ namespace CALDEZO.Packager
 			// Write the trailing nulls of the tar file.
 			// XZ complains if they're missing, although TAR seems to be OK without them...
 			using (encodingStream = new StreamEncoder(outputStream)) {
-				byte[] nulls = new byte[512];
+				byte[] nulls = new byte[TarBuffer.BlockSize];
 				encodingStream.Write(nulls, 0, nulls.Length);
 			}
 			encodingStream = null;
