@@ -174,18 +174,13 @@ namespace CALDEZO.Packager
 		{
 			package.Add(file, "payload/" + nameInArchive);
 
-			FileInfo tempFile = new FileInfo(Path.GetTempFileName());
-			try {
-				byte[] signature;
+			byte[] signature;
 
-				using (Stream inputStream = file.OpenRead())
-					signature = signer.Sign(inputStream);
+			using (Stream inputStream = file.OpenRead())
+				signature = signer.Sign(inputStream);
 
-				using (MemoryStream outputStream = new MemoryStream(signature))
-					package.Add(outputStream, "payload/" + nameInArchive + ".sha1.rsa");
-			} finally {
-				tempFile.Delete();
-			}
+			using (MemoryStream outputStream = new MemoryStream(signature))
+				package.Add(outputStream, "payload/" + nameInArchive + ".sha1.rsa");
 		}
 	}
 }
