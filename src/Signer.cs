@@ -35,8 +35,7 @@ namespace CALDEZO.Packager
 				filter.Write(data, r);
 
 			MessageDigestContext hash = filter.GetMessageDigestContext();
-			byte[] sig = hash.SignFinal(privateKey);
-			return sig;
+			return hash.SignFinal(privateKey);
 		}
 	}
 }

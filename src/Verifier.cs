@@ -29,10 +29,9 @@ namespace CALDEZO.Packager
 		public bool Verify(Stream stream)
 		{
 			int r = 0;
-			int l = RSA_MOD_LEN;
-			byte[] sig = new byte[l];
-			while (r < l) {
-				int n = stream.Read(sig, r, l - r);
+			byte[] sig = new byte[RSA_MOD_LEN];
+			while (r < RSA_MOD_LEN) {
+				int n = stream.Read(sig, r, RSA_MOD_LEN - r);
 				if (n <= 0)
 					return false;
 				r += n;
