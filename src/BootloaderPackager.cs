@@ -55,9 +55,9 @@ namespace CALDEZO.Packager
 			using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("CALDEZO.Packager.bootloader-autorun"))
 				pkg.Add(s, "autorun");
 
-StringBuilder contents = new StringBuilder();
-contents.Append("name=\"bootloader\"\n");
-contents.Append("version=\"" + Version + "\"\n");
+			StringBuilder contents = new StringBuilder();
+			contents.Append("name=\"bootloader\"\n");
+			contents.Append("version=\"" + Version + "\"\n");
 
 			using (MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes(contents.ToString())))
 				pkg.Add(stream, "autorun.config");
